@@ -1,0 +1,14 @@
+namespace AFEngine
+{
+    /// <summary>
+    /// what a load hands to its callback
+    /// </summary>
+    public enum WWWEnum
+    {
+        TEXT,
+        BYTES,
+        TEXTURE,
+        ASSETBUNDLE,
+        MAIN_ASSET
+    }
+}
