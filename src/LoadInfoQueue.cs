@@ -68,7 +68,7 @@ namespace AFEngine
             mQueue.Clear();
 
             // re-add clear STILL messages
-            for (int index = clearStillInfoList.Count - 1; index >= 0; index--)
+            for (int index = 0; index < clearStillInfoList.Count; index++)
             {
                 mQueue.Enqueue(clearStillInfoList[index]);
             }
@@ -114,8 +114,15 @@ namespace AFEngine
         }
 
 
+        /// <summary>
+        /// Like Clear, but drops ClearStillCallback requests and every waiting duplicate too.
+        /// </summary>
         public void ClearNotCallback() {
-
+            if (IsInMiddleWWW) {
+                IsCancelled = true;
+            }
+            mQueue.Clear();
+            RestLoadInfo.Clear();
         }
     }
 }
