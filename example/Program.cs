@@ -53,6 +53,6 @@ public static class Program
         if (obj is TextAsset) {
             return "text asset: " + ((TextAsset)obj).text;
         }
-        return "text: " + obj;
+        return "text: " + ((string)obj).TrimEnd();
     }
 }
