@@ -68,9 +68,22 @@ public class QueueTests
     {
         string url = Host.Serve("clear.txt", Host.Bytes("c"));
         List<object> dropped = new List<object>();
+
+        // a download in flight ends without its callback, unless it is ClearStillCallback
+        Loader.Instance.Load(Host.Info(url, WWWEnum.TEXT, 91, dropped));
+        List<object> stillGot = new List<object>();
+        LoadInfo inFlight = Host.Info(url, WWWEnum.TEXT, 92, stillGot);
+        inFlight.ClearStillCallback = true;
+        Loader.Instance.Load(inFlight);
+        FrameLoop.RunFrame();
+        Loader.Instance.ClearAllQueues();
+        Host.RunUntil(() => stillGot.Count > 0);
+
+        // waiting requests and duplicates go, in the category and its remote twin
         List<string> kept = new List<string>();
         Loader.Instance.Load(Host.Info(url, WWWEnum.TEXT, 90, dropped));
         Loader.Instance.Load(Host.Info(url, WWWEnum.TEXT, 90, dropped));
+        Loader.Instance.Load(Host.Info(Host.HttpBase + "clear.txt", WWWEnum.TEXT, 90, dropped));
         for (int i = 0; i < 2; i++) {
             string name = "kept" + i;
             LoadInfo still = new LoadInfo(Host.Serve(name + ".txt", Host.Bytes(name)), WWWEnum.TEXT, 90);
@@ -82,16 +95,6 @@ public class QueueTests
         Host.RunUntil(() => kept.Count == 2);
         Assert.Equal(new[] { "kept0", "kept1" }, kept);
         Assert.Equal("c", Host.LoadOne(new LoadInfo(url, WWWEnum.TEXT, 90)));
-
-        // a download in flight ends without its callback, unless it is ClearStillCallback
-        Loader.Instance.Load(Host.Info(url, WWWEnum.TEXT, 91, dropped));
-        List<object> stillGot = new List<object>();
-        LoadInfo inFlight = Host.Info(url, WWWEnum.TEXT, 92, stillGot);
-        inFlight.ClearStillCallback = true;
-        Loader.Instance.Load(inFlight);
-        FrameLoop.RunFrame();
-        Loader.Instance.ClearAllQueues();
-        Host.RunUntil(() => stillGot.Count > 0);
         Host.RunFor(0.5);
         Assert.Empty(dropped);
     }

@@ -36,9 +36,6 @@ namespace UnityEngine
 
         public void Unload(bool unloadAllLoadedObjects)
         {
-            if (unloadAllLoadedObjects) {
-                Destroy(mAsset);
-            }
             mAsset = null;
         }
     }
