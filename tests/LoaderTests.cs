@@ -189,7 +189,7 @@ public class LoaderTests
         string http = Host.HttpBase + "example/b.bin";
         string cache = Path.Combine(Host.Root, "example-cache");
         Func<string, string> run = args => {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", "Example.dll " + cache + " " + args);
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll") + " " + cache + " " + args);
             start.RedirectStandardOutput = true;
             using (Process process = Process.Start(start)) {
                 string output = process.StandardOutput.ReadToEnd();
