@@ -463,9 +463,10 @@ namespace AFEngine
                         }
 
                         // release memory
-                        if (tmp_mainassetbundle != null) {
+                        if (tmp_mainassetbundle != null && info.Type != WWWEnum.ASSETBUNDLE) {
                             // Unload(false) frees the bundle's memory but leaves assets already
-                            // loaded from it alive.
+                            // loaded from it alive. An ASSETBUNDLE result is the bundle itself,
+                            // so it stays loaded for its callers and the managed cache.
                             tmp_mainassetbundle.Unload(false);
                             tmp_mainassetbundle = null;
                         }

@@ -69,7 +69,8 @@ public class LoaderTests
         Texture2D texture = (Texture2D)Host.LoadOne(new LoadInfo(Host.Serve("local/a.png", Png), WWWEnum.TEXTURE, 10));
         Assert.Equal(258, texture.width);
         Assert.Equal(3, texture.height);
-        Assert.IsType<AssetBundle>(Host.LoadOne(new LoadInfo(bundle, WWWEnum.ASSETBUNDLE, 10)));
+        // the bundle stays loaded after its callbacks
+        Assert.Equal("inside", ((TextAsset)((AssetBundle)Host.LoadOne(new LoadInfo(bundle, WWWEnum.ASSETBUNDLE, 10))).mainAsset).text);
         Assert.Equal("inside", ((TextAsset)Host.LoadOne(new LoadInfo(bundle, WWWEnum.MAIN_ASSET, 11))).text);
     }
 
