@@ -50,7 +50,7 @@ namespace AFEngine
                 }
                 else
                 {
-                    _eventDictionary[eventId] = (Action)Delegate.Combine((Action)d, (Action)action);
+                    _eventDictionary[eventId] = (Action)Delegate.Combine((Action)d, action);
                 }
             }
         }
@@ -107,7 +107,7 @@ namespace AFEngine
             if (_eventDictionary.ContainsKey(eventId))
             {
                 Delegate d = _eventDictionary[eventId];
-                _eventDictionary[eventId] = (Action)Delegate.Remove((Action)d, (Action)action);
+                _eventDictionary[eventId] = (Action)Delegate.Remove((Action)d, action);
                 // Delegate.Remove returns null once the last listener is gone, and the key is
                 // removed then so that Trigger never reads a null delegate.
                 if (_eventDictionary[eventId] == null)
@@ -205,7 +205,7 @@ namespace AFEngine
                         // Stale listeners are removed after the loop, not during it, so the
                         // snapshot stays valid.
                         _eventDictionary[eventId] = (Action)Delegate.Remove((Action)_eventDictionary[eventId],
-                            (Action)invalid[i]);
+                            invalid[i]);
                     }
                     if (_eventDictionary[eventId] == null)
                     {
