@@ -179,25 +179,25 @@ namespace AFEngine
         /// Keeps only waiting duplicates flagged ClearStillCallback; the rest are dropped and never
         /// called back.
         /// </summary>
-        private void ClearRestLoadInfo(Dictionary<string, List<LoadInfo>> dicts)
+        private void ClearRestLoadInfo(Dictionary<string, List<LoadInfo>> restLoadInfo)
         {
-            List<LoadInfo> temp;
-            foreach(List<LoadInfo> infos in dicts.Values)
+            List<LoadInfo> removeInfoList;
+            foreach(List<LoadInfo> infos in restLoadInfo.Values)
             {
                 // Removals are gathered first because a list cannot be changed while it is being
                 // iterated.
-                temp = new List<LoadInfo>();
+                removeInfoList = new List<LoadInfo>();
                 for (int i = 0; i < infos.Count; i++)
                 {
                     if (!infos[i].ClearStillCallback)
                     {
-                        temp.Add(infos[i]);
+                        removeInfoList.Add(infos[i]);
                     }
                 }
                 // remove
-                for (int j = 0; j < temp.Count; j++)
+                for (int j = 0; j < removeInfoList.Count; j++)
                 {
-                    infos.Remove(temp[j]);
+                    infos.Remove(removeInfoList[j]);
                 }
             }
         }
@@ -357,9 +357,9 @@ namespace AFEngine
                         List<LoadInfo> restInfos = null;
                         if (queue.RestLoadInfo.TryGetValue(url, out restInfos))
                         {
-                            foreach (LoadInfo info1 in restInfos)
+                            foreach (LoadInfo restInfo in restInfos)
                             {
-                                InvokeCallback(info1.Callback, null, info1.Param);
+                                InvokeCallback(restInfo.Callback, null, restInfo.Param);
                             }
                             restInfos.Clear();
                             queue.RestLoadInfo.Remove(url);
@@ -428,11 +428,11 @@ namespace AFEngine
                                          tmp_mainassetbundle != null) {
                                     AssetBundleRequest requestAsset = tmp_mainassetbundle.LoadAllAssetsAsync();
                                     yield return requestAsset;
-                                    UnityEngine.Object[] allLS = requestAsset.allAssets;
-                                    if (allLS != null && allLS.Length > 0) {
+                                    UnityEngine.Object[] allAssets = requestAsset.allAssets;
+                                    if (allAssets != null && allAssets.Length > 0) {
                                         // Only the first asset is handed on; with no assets the
                                         // result stays null.
-                                        the_data = allLS[0];
+                                        the_data = allAssets[0];
                                     }
                                 }
                             }
@@ -454,9 +454,9 @@ namespace AFEngine
                         List<LoadInfo> restInfos = null;
                         if (queue.RestLoadInfo.TryGetValue(url, out restInfos))
                         {
-                            foreach (LoadInfo info1 in restInfos)
+                            foreach (LoadInfo restInfo in restInfos)
                             {
-                                InvokeCallback(info1.Callback, the_data, info1.Param);
+                                InvokeCallback(restInfo.Callback, the_data, restInfo.Param);
                             }
                             restInfos.Clear();
                             queue.RestLoadInfo.Remove(url);
@@ -658,14 +658,14 @@ namespace AFEngine
         }
 
         private static byte[] DecryptData(byte[] input) {
-            byte param = 0;
+            byte amount = 0;
             byte[] output = new byte[input.Length];
             // Each byte is reduced by (i >> 9) + 1, wrapping in a byte: bytes 0 to 511 lose 1,
             // bytes 512 to 1023 lose 2, and after 256 steps the amount wraps to 0.
             for (int i = input.Length - 1; i >= 0; i--)
             {
-                param = (byte)((i >> 9)+1);
-                output[i] = (byte)(input[i] - param);
+                amount = (byte)((i >> 9)+1);
+                output[i] = (byte)(input[i] - amount);
             }
             return output;
         }
@@ -675,11 +675,11 @@ namespace AFEngine
         /// </summary>
         private static void DecryptDataNoAlloc(byte[] input)
         {
-            byte param = 0;
+            byte amount = 0;
             for (int i = input.Length - 1; i >= 0; i--)
             {
-                param = (byte)((i >> 9) + 1);
-                input[i] = (byte)(input[i] - param);
+                amount = (byte)((i >> 9) + 1);
+                input[i] = (byte)(input[i] - amount);
             }
         }
     }
