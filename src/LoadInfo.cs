@@ -4,7 +4,7 @@ using UnityEngine;
 namespace AFEngine
 {
     /// <summary>
-    /// Objective: define a type need to load.
+    /// define a type need to load.
     /// </summary>
     public class LoadInfo
     {
